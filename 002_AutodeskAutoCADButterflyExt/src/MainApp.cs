@@ -1285,7 +1285,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
         }
 
         public void ShowFileSizeExceedsLimit(string fileName) {
-            ShowMessage(String.Format(LocalResources.FILE_SIZE_EXCEEDS_LIMIT, ("'" + fileName + "'")));
+            ShowMessage(String.Format(LocalResources.FILE_SIZE_EXCEEDS_LIMIT, ("'" + fileName + "'"), AutodeskDatabaseUtils.GetExtension(fileName).ToUpper()));
         }
 
         /// <summary>
