@@ -76,7 +76,6 @@ namespace Autodesk.Windows
 {
     public enum RibbonItemSize
     {
-        Standard,
         Large
     }
 
