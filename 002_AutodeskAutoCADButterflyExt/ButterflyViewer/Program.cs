@@ -45,8 +45,7 @@ namespace Autodesk.AutoCAD.ButterflyViewer
 
         private static void WaitForCloseMessage(Form window, string handle)
         {
-            int pipeHandle;
-            if (!int.TryParse(handle, out pipeHandle))
+            if (!long.TryParse(handle, out _))
             {
                 return;
             }

@@ -101,7 +101,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             Name = name;
             Database = new Database(false, true);
-            Database.ReadDwgFile(name, FileOpenMode.OpenForReadAndAllShare, true, null);
+            if (Path.GetExtension(name).Equals(".dxf", StringComparison.OrdinalIgnoreCase))
+            {
+                Database.DxfIn(name, null);
+            }
+            else
+            {
+                Database.ReadDwgFile(name, FileOpenMode.OpenForReadAndAllShare, true, null);
+            }
         }
 
         public event CommandEventHandler CommandEnded;
