@@ -11,14 +11,14 @@ namespace Tests
 {
     public class WindowTests
     {
-        private static void PressKey(Control control, Keys key)
+        private static bool PressKey(Control control, Keys key)
         {
             Message message = Message.Create(control.Handle, 0x100 /* WM_KEYDOWN */, (IntPtr)key, IntPtr.Zero);
-            control.PreProcessMessage(ref message);
+            return control.PreProcessMessage(ref message);
         }
 
         [Fact]
-        public void BrowserContainerReportsEscapeAndEnterAndHasNoPageToScript()
+        public void BrowserContainerReportsEscapeAndEnterLetsEnterGoOnAndHasNoPageToScript()
         {
             using (BrowserContainer container = new BrowserContainer())
             {
@@ -31,8 +31,8 @@ namespace Tests
 
                 PressKey(container, Keys.Escape);
                 WebBrowser browser = container.Controls.OfType<WebBrowser>().Single();
-                PressKey(browser, Keys.Escape);
-                PressKey(browser, Keys.Enter);
+                Assert.True(PressKey(browser, Keys.Escape));
+                Assert.False(PressKey(browser, Keys.Enter));
 
                 Assert.Equal(2, escapes);
                 Assert.Equal(1, enters);

@@ -2,7 +2,7 @@
  * The web dialog window: a form filled by a web browser control. The page calls back through
  * window.external.InvocationFromClient(functionName, args), which reaches the script manager, and
  * the add-in calls the page's script function Constants.JAVASCRIPT_INVOCATION_FUNC. Escape and
- * Enter are reported as events, also while the browser has the focus.
+ * Enter are reported as events, also while the browser has the focus; Enter then goes on to the page.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -82,7 +82,10 @@ namespace Autodesk.AutoCAD.ButterflyExt
             if (handler != null)
             {
                 handler(this, EventArgs.Empty);
-                return true;
+                if (keyData == Keys.Escape)
+                {
+                    return true;
+                }
             }
             return base.ProcessCmdKey(ref msg, keyData);
         }
