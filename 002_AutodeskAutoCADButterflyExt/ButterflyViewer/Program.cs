@@ -1,7 +1,9 @@
 /*
- * Shows a page for a 64-bit host: ButterflyViewer <type> <url> <height> <width> <pipe handle>.
+ * Shows a page for a 64-bit host, as a 32-bit process:
+ * ButterflyViewer <type> <url> <height> <width> <pipe handle>.
  * Type 1 shows the page in a web dialog of that size until "CloseApp" arrives on the anonymous
- * pipe, or the pipe closes; type 2 opens the page in the browser.
+ * pipe, or the pipe closes; type 2 opens the page in Internet Explorer, which the host then
+ * looks for.
  */
 using System;
 using System.IO;
@@ -41,6 +43,11 @@ namespace Autodesk.AutoCAD.ButterflyViewer
             window.Navigate(string.Empty, args[1]);
             Application.Run(window);
             return 0;
+        }
+
+        protected override String getDefaultBrowser()
+        {
+            return "IExplore";
         }
 
         private static void WaitForCloseMessage(Form window, string handle)
