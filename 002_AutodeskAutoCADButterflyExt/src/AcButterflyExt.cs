@@ -54,12 +54,28 @@ namespace Autodesk.AutoCAD.ButterflyExt
         {
             try
             {
+                AppDomain.CurrentDomain.AssemblyResolve += resolveShippedAssembly;
                 MainApp.Init();
             }
             catch (System.Exception e)
             {
                 Logger.log(e, false);
             }
+        }
+
+        /// <summary>
+        /// The built resources name System.Resources.Extensions 4.0.0.0 as their reader; the host
+        /// has no binding redirect for it, so the copy shipped beside the add-in answers any version.
+        /// </summary>
+        private static System.Reflection.Assembly resolveShippedAssembly(object sender, ResolveEventArgs args)
+        {
+            const string RESOURCES_EXTENSIONS = "System.Resources.Extensions";
+            if (new System.Reflection.AssemblyName(args.Name).Name != RESOURCES_EXTENSIONS)
+            {
+                return null;
+            }
+            string folder = System.IO.Path.GetDirectoryName(typeof(ButterflyExtension).Assembly.Location);
+            return System.Reflection.Assembly.LoadFrom(System.IO.Path.Combine(folder, RESOURCES_EXTENSIONS + ".dll"));
         }
 
         [CommandMethod(EDIT_ONLINE_COMMAND)]
