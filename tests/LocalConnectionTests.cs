@@ -1,4 +1,6 @@
 using System;
+using System.Reflection;
+using Autodesk.AutoCAD.ButterflyExt;
 using Autodesk.AutoCAD.ButterflyExt.Utilities;
 using Xunit;
 
@@ -6,11 +8,20 @@ namespace Tests
 {
     public class LocalConnectionTests
     {
+        // The scan size comes with the client data that MainApp.InitializeApp loads, which cannot run here (WPF).
+        static LocalConnectionTests()
+        {
+            ClientData clientData = new ClientData();
+            clientData.maxLocalConnectionScanSize = 200;
+            typeof(MainApp).GetField("_clientData", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(MainApp.Instance, clientData);
+        }
+
         [Fact]
-        public void TwoConnectionsExchangeAMessageEachWay()
+        public void TheAddInAndAPageUnderItsDomainExchangeAMessageEachWay()
         {
             FlashLocalConnection addIn = new FlashLocalConnection("exchange-TX", "exchange-RX");
-            FlashLocalConnection page = new FlashLocalConnection("exchange-RX", "exchange-TX");
+            // The page's player puts the page's domain before both names.
+            FlashLocalConnection page = new FlashLocalConnection("example.com:exchange-RX", "example.com:exchange-TX");
             try
             {
                 string toAddIn = null;

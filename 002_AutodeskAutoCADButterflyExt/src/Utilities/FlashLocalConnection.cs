@@ -3,7 +3,9 @@
  * section guarded by one named mutex: a header, a single message slot (timestamp, length and the
  * AMF0 encoded message) and the table of the names that are listening. This connection listens
  * under one name, polling the slot with a Windows Forms timer so that calls arrive on the thread
- * that owns it, and sends to another name, queueing its messages until the slot is free.
+ * that owns it, and sends to another name, queueing its messages until the slot is free. The
+ * page's player puts its domain before both names (domain:name); once the page's listener-table
+ * entry shows the domain, this connection also listens, and sends, under the domain's names.
  */
 using System;
 using System.Collections.Generic;
@@ -38,6 +40,7 @@ namespace Autodesk.AutoCAD.ButterflyExt.Utilities
         private readonly string sendName;
         private readonly LocalConnectionClient client;
         private readonly Queue<byte[]> outgoing;
+        private string domain;
         private MemoryMappedFile section;
         private MemoryMappedViewAccessor view;
         private Mutex mutex;
@@ -86,7 +89,7 @@ namespace Autodesk.AutoCAD.ButterflyExt.Utilities
         public void sendMessage(string methodName, string message)
         {
             MemoryStream stream = new MemoryStream();
-            WriteString(stream, sendName);
+            WriteString(stream, domain == null ? sendName : domain + ":" + sendName);
             WriteString(stream, HOST_NAME);
             WriteString(stream, methodName);
             WriteString(stream, message);
@@ -110,6 +113,10 @@ namespace Autodesk.AutoCAD.ButterflyExt.Utilities
             {
                 List<string> listeners = ReadListeners();
                 listeners.Remove(listenName);
+                if (domain != null)
+                {
+                    listeners.Remove(domain + ":" + listenName);
+                }
                 WriteListeners(listeners);
             });
             view.Dispose();
@@ -133,6 +140,10 @@ namespace Autodesk.AutoCAD.ButterflyExt.Utilities
             byte[] received = null;
             Locked(delegate
             {
+                if (domain == null)
+                {
+                    FindDomain();
+                }
                 int length = view.ReadInt32(LENGTH_OFFSET);
                 if (length > 0)
                 {
@@ -140,7 +151,7 @@ namespace Autodesk.AutoCAD.ButterflyExt.Utilities
                     view.ReadArray(MESSAGE_OFFSET, message, 0, length);
                     int offset = 0;
                     string target = ReadValue(message, ref offset) as string;
-                    if (target == listenName)
+                    if (target == listenName || (domain != null && target == domain + ":" + listenName))
                     {
                         received = message;
                         length = 0;
@@ -167,6 +178,23 @@ namespace Autodesk.AutoCAD.ButterflyExt.Utilities
             if (received != null)
             {
                 Dispatch(received);
+            }
+        }
+
+        /// <summary>
+        /// Looks for the page's entry, domain:sendName, among the first entries of the listener
+        /// table, and once found lists this connection under domain:listenName as well.
+        /// </summary>
+        private void FindDomain()
+        {
+            List<string> listeners = ReadListeners();
+            int scanSize = Math.Min(listeners.Count, MainApp.Instance.clientData.maxLocalConnectionScanSize);
+            string entry = listeners.GetRange(0, scanSize).Find(name => name.EndsWith(":" + sendName));
+            if (entry != null)
+            {
+                domain = entry.Substring(0, entry.Length - sendName.Length - 1);
+                listeners.Add(domain + ":" + listenName);
+                WriteListeners(listeners);
             }
         }
 
