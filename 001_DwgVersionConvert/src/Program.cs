@@ -16,18 +16,24 @@ namespace DwgVersionConvert
           // IMPORTANT: Initialize the Runtime System.
           RuntimeSystem.Initialize(new MyHostApplicationServices(), 1033);
 
-          using (var db = new Database(false, false))
+          try
           {
-            db.ReadDwgFile(args[0], FileOpenMode.OpenForReadAndAllShare, true, null);
-            db.SaveAs(args[1], DwgVersion.Current);
-            retcode = 0;
+            using (var db = new Database(false, false))
+            {
+              db.ReadDwgFile(args[0], FileOpenMode.OpenForReadAndAllShare, true, null);
+              db.SaveAs(args[1], DwgVersion.Current);
+              retcode = 0;
+            }
           }
-
-          // IMPORTANT: Clean up the Runtime System.
-          RuntimeSystem.Terminate();
+          finally
+          {
+            // IMPORTANT: Clean up the Runtime System.
+            RuntimeSystem.Terminate();
+          }
         }
-        catch (System.Exception)
+        catch (System.Exception e)
         {
+          System.Console.Error.WriteLine(e.Message);
         }
       }
 
