@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Xml;
 using Autodesk.AutoCAD.ButterflyExt;
@@ -67,6 +69,8 @@ namespace Tests
                 Assert.Equal(new[] { false, true, false }, rows.Select(row => row.Checked));
                 Assert.Equal("AutoCAD Drawing", rows[1].SubItems[3].Text);
             }
+            // The shell fills the icons' file info as its own structure: an int icon index after the handle.
+            Assert.Equal(IntPtr.Size + 4, (int)Marshal.OffsetOf(typeof(SHFILEINFO), "dwAttributes"));
         }
 
         [Fact]

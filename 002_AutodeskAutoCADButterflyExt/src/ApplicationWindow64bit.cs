@@ -36,6 +36,13 @@ namespace Autodesk.AutoCAD.ButterflyExt
                     break;
                 }
             }
+            foreach (Process p in processList)
+            {
+                if (p != browserProc)
+                {
+                    p.Dispose();
+                }
+            }
         }
 
         private void SendCloseMessageToButterflyViewer()
@@ -179,9 +186,12 @@ namespace Autodesk.AutoCAD.ButterflyExt
         {
             try
             {
-                if (browserLauncherProc != null && !browserLauncherProc.HasExited)
+                if (browserLauncherProc != null)
                 {
-                    SendCloseMessageToButterflyViewer();
+                    if (!browserLauncherProc.HasExited)
+                    {
+                        SendCloseMessageToButterflyViewer();
+                    }
                     browserLauncherProc.Close();
                     browserLauncherProc = null;
                     ClosePipe();

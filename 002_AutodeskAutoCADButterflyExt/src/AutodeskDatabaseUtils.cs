@@ -354,7 +354,9 @@ namespace Autodesk.AutoCAD.ButterflyExt
                         xrefs.Add(realPath);
                     }
                     record.Dispose();
+                    xgn.Dispose();
                 }
+                xg.Dispose();
             }
             return xrefs;
         }
@@ -364,7 +366,8 @@ namespace Autodesk.AutoCAD.ButterflyExt
             List<string> xrefs = new List<string>();
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                XrefGraphNode xgnode = db.GetHostDwgXrefGraph(false).RootNode as XrefGraphNode;
+                XrefGraph xg = db.GetHostDwgXrefGraph(false);
+                XrefGraphNode xgnode = xg.RootNode as XrefGraphNode;
                 for (int i = 0; i < xgnode.NumOut; i++)
                 {
                     XrefGraphNode xgn = xgnode.Out(i) as XrefGraphNode;
@@ -392,6 +395,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
                     record.Dispose();
                 }
                 xgnode.Dispose();
+                xg.Dispose();
             }
             return xrefs;
         }

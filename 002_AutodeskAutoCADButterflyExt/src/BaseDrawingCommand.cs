@@ -164,7 +164,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
                 convertToFileName = MainApp.Instance.clientData.loaclAppDataPath + "\\" + tempName + ".atmp";
 
                 convertFromfs = new FileStream(convertFromFileName, FileMode.Create);
-                convertFromfs.Write(st.GetBuffer(), 0, st.GetBuffer().Length);
+                convertFromfs.Write(st.GetBuffer(), 0, (int)st.Length);
                 convertFromfs.Close();
                 ProcessStartInfo startInfo = new ProcessStartInfo(CONVERTOR)
                 {
@@ -179,9 +179,14 @@ namespace Autodesk.AutoCAD.ButterflyExt
                 try
                 {
                     exeProcess.Start();
-                    // Waits at most 600,000 ms (ten minutes). A timeout or a failed start leaves
-                    // retValue false, so the exit code is read only after the process has exited.
+                    // Waits at most 600,000 ms (ten minutes); a converter still running then is
+                    // killed. A timeout or a failed start leaves retValue false, so the exit code
+                    // is read only after the process has exited.
                     retValue = exeProcess.WaitForExit(600000);
+                    if (!retValue)
+                    {
+                        exeProcess.Kill();
+                    }
                 }
                 catch (Exception e)
                 {
@@ -204,6 +209,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
                         }
                     }
                 }
+                exeProcess.Dispose();
                 AutodeskDatabaseUtils.SafeDelete(convertFromFileName);
             }
             else

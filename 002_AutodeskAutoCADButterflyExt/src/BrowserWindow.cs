@@ -35,7 +35,10 @@ namespace Autodesk.AutoCAD.ButterflyExt
                     }
                 }
 
-                argsString = argsString.Remove(argsString.Length - 1, 1);
+                if (argsString.Length > 0)
+                {
+                    argsString = argsString.Remove(argsString.Length - 1, 1);
+                }
 
                 return new object[] { argsString };
             }
@@ -224,7 +227,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
             url = url + argsDelimiter;
             foreach (KeyValuePair<string, string> entry in args)
             {
-                url += entry.Key + "=" + entry.Value + "&";
+                url += entry.Key + "=" + System.Web.HttpUtility.UrlEncode(entry.Value) + "&";
             }
 
             url = url + "extver=" + 1;

@@ -46,7 +46,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
         // Name of the Application
         private string applicationName = "Butterfly";
         private string version = "0.1";
-        private string configFileHostName = "http://www.sync-config.example/acadconf/";
+        private string configFileHostName = "https://www.sync-config.example/acadconf/";
 
         public string globalHostName = "";
         public string globalHostNameSSL = "";
@@ -228,10 +228,14 @@ namespace Autodesk.AutoCAD.ButterflyExt
                 xmlConfigDoc.XmlResolver = null;
                 try
                 {
-                    WebClient client = new WebClient();
-                    Uri uri = new Uri(configFileHostName + CONF_FILE);
-                    Stream confStream = client.OpenRead(uri);
-                    xmlConfigDoc.Load(confStream);
+                    using (WebClient client = new WebClient())
+                    {
+                        Uri uri = new Uri(configFileHostName + CONF_FILE);
+                        using (Stream confStream = client.OpenRead(uri))
+                        {
+                            xmlConfigDoc.Load(confStream);
+                        }
+                    }
                 }
                 catch (Exception e)
                 {
@@ -522,6 +526,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
         private void FillElementsFromString(IList<string> list, string input)
         {
             string[] results = input.Split(';');
+            list.Clear();
             foreach (string item in results)
                 list.Add(item.ToLower());
         }
@@ -568,16 +573,18 @@ namespace Autodesk.AutoCAD.ButterflyExt
 
                     HttpWebRequest request =
                         (HttpWebRequest) WebRequest.Create(adminGlobalFontsURL);
-                    HttpWebResponse response = (HttpWebResponse) request.GetResponse();
+                    string result;
+                    using (HttpWebResponse response = (HttpWebResponse) request.GetResponse())
+                    {
+                        Stream responseStream = response.GetResponseStream();
+                        StreamReader readStream = new StreamReader(responseStream);
 
-                    Stream responseStream = response.GetResponseStream();
-                    StreamReader readStream = new StreamReader(responseStream);
+                        result = readStream.ReadToEnd();
 
-                    string result = readStream.ReadToEnd();
-
-                    readStream.Close();
-                    responseStream.Close();
-                    response.Close();
+                        readStream.Close();
+                        responseStream.Close();
+                        response.Close();
+                    }
 
 
                     result = result.Substring(2); //"0,"
@@ -628,7 +635,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
             {
                 if (fontFolder == null)
                 {
-                    System.Text.StringBuilder path = new System.Text.StringBuilder();
+                    System.Text.StringBuilder path = new System.Text.StringBuilder(260);
                     SHGetFolderPath(IntPtr.Zero, 20, IntPtr.Zero, 0, path);
                     fontFolder = path.ToString();
                 }
@@ -651,7 +658,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
                 else
                 {
                     if (globalHostName.Length > 0)
-                        globalHostNameSSL = globalHostName.Replace("http", "https");
+                        globalHostNameSSL = globalHostName.Replace("http:", "https:");
 
                     return globalHostNameSSL;
                 }

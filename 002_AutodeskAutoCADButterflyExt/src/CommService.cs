@@ -114,6 +114,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
             logoutHandle = new System.Threading.AutoResetEvent(false);
 
             Thread logoutTimeOutT = new Thread(logoutTimeOutLoop);
+            logoutTimeOutT.IsBackground = true;
             logoutTimeOutT.Start();
         }
 
@@ -660,13 +661,15 @@ SecretKey.GetBytes(128 / 8));
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uriString);
                 AddRequestParams(request, req);
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                Stream resultStream = response.GetResponseStream();
-                BinaryReader reader = new BinaryReader(resultStream);
-                userId = convertToBigEndian(reader.ReadInt32());
-                reader.Close();
-                resultStream.Close();
-                response.Close();
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                {
+                    Stream resultStream = response.GetResponseStream();
+                    BinaryReader reader = new BinaryReader(resultStream);
+                    userId = convertToBigEndian(reader.ReadInt32());
+                    reader.Close();
+                    resultStream.Close();
+                    response.Close();
+                }
             }
             catch (Exception e)
             {
@@ -926,7 +929,7 @@ SecretKey.GetBytes(128 / 8));
                 }
                 break;
             }
-            if (versionId < 0)
+            if (versionId < 0 || resultStream == null)
             {
                 ret = false;
                 if (response != null)
@@ -1175,9 +1178,14 @@ SecretKey.GetBytes(128 / 8));
                     }
                     string endPathFile = targetDirPath + fileNamePart + "_" + newVersionId + ".vtf";
                     FileStream writeStream = System.IO.File.OpenWrite(endPathFile);
-
-                    AutodeskDatabaseUtils.CopyStream(fileData, writeStream);
-                    writeStream.Close();
+                    try
+                    {
+                        AutodeskDatabaseUtils.CopyStream(fileData, writeStream);
+                    }
+                    finally
+                    {
+                        writeStream.Close();
+                    }
                     isSucc = true;
                     resultStream.Close();
 
@@ -1624,6 +1632,7 @@ SecretKey.GetBytes(128 / 8));
             catch (Exception e)
             {
                 Logger.log(e, true);
+                throw;
             }
         }
 

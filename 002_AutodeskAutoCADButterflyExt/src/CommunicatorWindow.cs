@@ -176,7 +176,8 @@ namespace Autodesk.AutoCAD.ButterflyExt
                     if(kvp.Key != "acadToken" && kvp.Key != "acadNonce")
                      msg += kvp.Value + ";";
                   }
-                  msg = msg.Remove(msg.Length - 1, 1);
+                  if (msg.Length > 0)
+                    msg = msg.Remove(msg.Length - 1, 1);
                 }
                 SendMessageToClient(msg);
             } catch (Exception ex)
@@ -201,6 +202,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
                 {
                     Microsoft.Win32.RegistryKey userDefault = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\http\UserChoice");
                     string progId = userDefault.GetValue("ProgId").ToString();
+                    userDefault.Close();
                     httpkey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(progId + @"\shell\open\command");
                 }
                 else

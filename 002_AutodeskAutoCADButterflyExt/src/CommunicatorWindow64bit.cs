@@ -44,6 +44,13 @@ namespace Autodesk.AutoCAD.ButterflyExt
                     }
                 }
             }
+            foreach (Process p in processList)
+            {
+                if (p != latestProc)
+                {
+                    p.Dispose();
+                }
+            }
             if (latestProc != null)
             {
                 browserProc = latestProc;
@@ -64,6 +71,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
                 process.StartInfo = info;
 
                 process.Start();
+                process.Dispose();
                 this.browserCreationTimer.Start();
             }
             catch (Exception ex)

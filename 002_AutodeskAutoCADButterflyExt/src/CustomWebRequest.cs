@@ -97,7 +97,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
 
             // IP Address
             if (Regex.Match(bucket,
-                    @"(([1-9]?[0-9]|1[0-9]{2}|2[0-4][0-9]|255[0-5])\.){3}([1-9]?[0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])").Success)
+                    @"(([1-9]?[0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])\.){3}([1-9]?[0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])").Success)
             {
                 return false;
             }
@@ -363,9 +363,9 @@ namespace Autodesk.AutoCAD.ButterflyExt
         }
 
         /// <summary>
-        /// Closes the response without reading it. HttpWebRequest raises a WebException for error
-        /// status codes, so any status that gets past EndGetResponse counts as OK. The finally
-        /// block always releases the waiter.
+        /// Keeps the response body for ResponseString and closes the response. HttpWebRequest
+        /// raises a WebException for error status codes, so any status that gets past
+        /// EndGetResponse counts as OK. The finally block always releases the waiter.
         /// </summary>
         private void GetResponseCallback(IAsyncResult asynchronousResult)
         {
@@ -374,6 +374,10 @@ namespace Autodesk.AutoCAD.ButterflyExt
             {
                 // End the get response operation
                 HttpWebResponse response = (HttpWebResponse)webRequest.EndGetResponse(asynchronousResult);
+                MemoryStream body = new MemoryStream();
+                response.GetResponseStream().CopyTo(body);
+                body.Position = 0;
+                this._ResponseStream = body;
                 response.Close();
                 this.err = CommService.commErrors.COMM_ERR_OK;
             }

@@ -371,25 +371,29 @@ namespace Autodesk.AutoCAD.ButterflyExt
             }
 
             FileStream stream = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-
-            byte[] newMd5 = AutodeskDatabaseUtils.ComputeFileHash(stream);
-
-            updateThumbnail(doc.Database);
-
-            if (newSize != size || newTimeStamp != timeStamp || !AutodeskDatabaseUtils.compareHashes(newMd5, md5))
+            try
             {
-                prevStream = null;
+                byte[] newMd5 = AutodeskDatabaseUtils.ComputeFileHash(stream);
 
-                MemoryStream mem_stream = new MemoryStream();
-                AutodeskDatabaseUtils.CopyStream(stream, mem_stream);
-                bool needConversion = NeedsConversion;
-                drawingSaved(this, new SaveEventArgs(prevStream, false, mem_stream, needConversion, newTimeStamp, newMd5, newSize));
-                md5 = newMd5;
-                timeStamp = newTimeStamp;
-                size = newSize;
+                updateThumbnail(doc.Database);
+
+                if (newSize != size || newTimeStamp != timeStamp || !AutodeskDatabaseUtils.compareHashes(newMd5, md5))
+                {
+                    prevStream = null;
+
+                    MemoryStream mem_stream = new MemoryStream();
+                    AutodeskDatabaseUtils.CopyStream(stream, mem_stream);
+                    bool needConversion = NeedsConversion;
+                    drawingSaved(this, new SaveEventArgs(prevStream, false, mem_stream, needConversion, newTimeStamp, newMd5, newSize));
+                    md5 = newMd5;
+                    timeStamp = newTimeStamp;
+                    size = newSize;
+                }
             }
-
-            stream.Close();
+            finally
+            {
+                stream.Close();
+            }
         }
 
 
@@ -450,17 +454,20 @@ namespace Autodesk.AutoCAD.ButterflyExt
                 }
 
                 FileStream stream = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-
-                FileInfo fileInfo = new FileInfo(fileName);
-                size = fileInfo.Length;
-                timeStamp = fileInfo.LastWriteTime.ToFileTime();
-                md5 = AutodeskDatabaseUtils.ComputeFileHash(stream);
-
-
                 MemoryStream mem_stream = new MemoryStream();
-                AutodeskDatabaseUtils.CopyStream(stream, mem_stream);
+                try
+                {
+                    FileInfo fileInfo = new FileInfo(fileName);
+                    size = fileInfo.Length;
+                    timeStamp = fileInfo.LastWriteTime.ToFileTime();
+                    md5 = AutodeskDatabaseUtils.ComputeFileHash(stream);
 
-                stream.Close();
+                    AutodeskDatabaseUtils.CopyStream(stream, mem_stream);
+                }
+                finally
+                {
+                    stream.Close();
+                }
 
                 updateThumbnail(doc.Database);
                 if (drawingSaved != null)
@@ -597,7 +604,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
                 {
                     File.SetAttributes(prevFile, FileAttributes.Normal);
                 }
-                FileStream outFileStream = File.OpenWrite(prevFile);
+                FileStream outFileStream = File.Create(prevFile);
                 prevStream.WriteTo(outFileStream);
                 outFileStream.Close();
             }

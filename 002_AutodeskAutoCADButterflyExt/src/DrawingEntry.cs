@@ -54,6 +54,8 @@ namespace Autodesk.AutoCAD.ButterflyExt
                     {
                         XmlNode node4 = (XmlNode)it.Current;
                         var newBDE = new BaseDrawingEntry(this, dbLocker);
+                        newBDE.FileUploadedEvent += drawingUploaded;
+                        newBDE.FileUploadFailedEvent += drawingUploadFailed;
                         newBDE.deserialize(node4);
                         this.xrefs.Add(newBDE);
                     }
@@ -67,6 +69,8 @@ namespace Autodesk.AutoCAD.ButterflyExt
                     {
                         XmlNode node4 = (XmlNode)it.Current;
                         FileEntry iEntry = new ImageEntry(this, dbLocker);
+                        iEntry.FileUploadedEvent += drawingUploaded;
+                        iEntry.FileUploadFailedEvent += drawingUploadFailed;
                         iEntry.deserialize(node4);
                         this.images.Add(iEntry);
                     }
@@ -101,6 +105,8 @@ namespace Autodesk.AutoCAD.ButterflyExt
                     {
                         XmlNode node4 = (XmlNode)it.Current;
                         FileEntry newStyleSheetEntry = new StyleSheetEntry(this, dbLocker);
+                        newStyleSheetEntry.FileUploadedEvent += drawingUploaded;
+                        newStyleSheetEntry.FileUploadFailedEvent += drawingUploadFailed;
                         newStyleSheetEntry.deserialize(node4);
                         this.styleSheets.Add(newStyleSheetEntry);
                     }
@@ -382,6 +388,8 @@ namespace Autodesk.AutoCAD.ButterflyExt
                 if (!alreadyReferenced)
                 {
                     FileEntry newFileEntry = new StyleSheetEntry(this, dbLocker);
+                    newFileEntry.FileUploadedEvent += drawingUploaded;
+                    newFileEntry.FileUploadFailedEvent += drawingUploadFailed;
                     newFileEntry.FullPath = name;
                     entries.Add(newFileEntry);
                     addedDependency.Add(newFileEntry);
@@ -400,16 +408,19 @@ namespace Autodesk.AutoCAD.ButterflyExt
                 {
                     if (name.ToLower().Equals(entry.FullPath.ToLower()))
                     {
-                        if (!AutodeskDatabaseUtils.HasFileChangedSinceLastSync(entry.FullPath, entry.Md5, entry.Size, entry.LastUpdated))
+                        if (AutodeskDatabaseUtils.HasFileChangedSinceLastSync(entry.FullPath, entry.Md5, entry.Size, entry.LastUpdated))
                         {
-                            alreadyReferenced = true;
-                            break;
+                            addedDependency.Add(entry);
                         }
+                        alreadyReferenced = true;
+                        break;
                     }
                 }
                 if (!alreadyReferenced)
                 {
                     FileEntry newFileEntry = new ImageEntry(this, dbLocker);
+                    newFileEntry.FileUploadedEvent += drawingUploaded;
+                    newFileEntry.FileUploadFailedEvent += drawingUploadFailed;
                     newFileEntry.FullPath = name;
                     entries.Add(newFileEntry);
                     addedDependency.Add(newFileEntry);
@@ -435,6 +446,8 @@ namespace Autodesk.AutoCAD.ButterflyExt
                 {
                     BaseDrawingEntry newEntry = new BaseDrawingEntry(this, dbLocker);
                     newEntry.drawingSavedEvent += drawingSaved;
+                    newEntry.FileUploadedEvent += drawingUploaded;
+                    newEntry.FileUploadFailedEvent += drawingUploadFailed;
                     newEntry.FullPath = name;
                     this.xrefs.Add(newEntry);
                     addedDependency.Add(newEntry);
@@ -459,6 +472,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
                 if (!alreadyReferenced)
                 {
                     addedFonts.Add(font);
+                    this.fonts.Add(font);
                 }
             }
         }

@@ -180,17 +180,26 @@ namespace Autodesk.AutoCAD.ButterflyExt
 
         public List<FileEntry> getSyncedFiles()
         {
-            return new List<FileEntry>(syncedDrawingsMap.Values);
+            lock (dbLocker)
+            {
+                return new List<FileEntry>(syncedDrawingsMap.Values);
+            }
         }
 
         public List<FileEntry> getUploadedFiles()
         {
-            return new List<FileEntry>(uploadedDrawingsMap.Values);
+            lock (dbLocker)
+            {
+                return new List<FileEntry>(uploadedDrawingsMap.Values);
+            }
         }
 
         public List<FileEntry> getUploadingDrawings()
         {
-            return new List<FileEntry>(newDrawingsMap.Values);
+            lock (dbLocker)
+            {
+                return new List<FileEntry>(newDrawingsMap.Values);
+            }
         }
 
         public Dictionary<string, FileEntryData> getPausedDrawings()
@@ -381,15 +390,18 @@ namespace Autodesk.AutoCAD.ButterflyExt
             entry.FullPath = fullPath;
             entry.FileUploadedEvent += new FileEventHandler(fileUploaded);
             entry.FileUploadFailedEvent += new FileEventHandler(fileUploadFailed);
-            newDrawingsMap[fullPath.ToLower()] = entry;
-            if (pausedDrawingsMap.ContainsKey(fullPath.ToLower()))
+            lock (dbLocker)
             {
-                FileEntryData data = pausedDrawingsMap[fullPath.ToLower()];
-                if (data != null)
+                newDrawingsMap[fullPath.ToLower()] = entry;
+                if (pausedDrawingsMap.ContainsKey(fullPath.ToLower()))
                 {
-                    entry.LastUploaded = data.lastUpload;
+                    FileEntryData data = pausedDrawingsMap[fullPath.ToLower()];
+                    if (data != null)
+                    {
+                        entry.LastUploaded = data.lastUpload;
+                    }
+                    pausedDrawingsMap.Remove(fullPath.ToLower());
                 }
-                pausedDrawingsMap.Remove(fullPath.ToLower());
             }
             return entry;
         }
@@ -580,23 +592,26 @@ namespace Autodesk.AutoCAD.ButterflyExt
         {
             if (entry != null && entry.PrimaryVersionId > 0)
             {
-                if (newDrawingsMap.ContainsValue(entry))
+                lock (dbLocker)
                 {
-                    if (entry is IDrawingEntry)
+                    if (newDrawingsMap.ContainsValue(entry))
                     {
-                        removeOlderVersions(syncedDrawingsMap, entry);
-                        syncedDrawingsMap[entry.PrimaryVersionId] = entry;
-                    }
-                    else
-                    {
-                        removeOlderVersions(uploadedDrawingsMap, entry);
+                        if (entry is IDrawingEntry)
+                        {
+                            removeOlderVersions(syncedDrawingsMap, entry);
+                            syncedDrawingsMap[entry.PrimaryVersionId] = entry;
+                        }
+                        else
+                        {
+                            removeOlderVersions(uploadedDrawingsMap, entry);
 
-                        uploadedDrawingsMap[entry.PrimaryVersionId] = entry;
+                            uploadedDrawingsMap[entry.PrimaryVersionId] = entry;
+                        }
+                        newDrawingsMap.Remove(entry.FullPath.ToLower());
+                        saveSyncedFilesList();
                     }
-                    newDrawingsMap.Remove(entry.FullPath.ToLower());
-                    saveSyncedFilesList();
+                    removeFromUploadingFilesList(entry.PrimaryVersionId);
                 }
-                removeFromUploadingFilesList(entry.PrimaryVersionId);
             }
 
             if (fileUploadingFailed != null && entry != null)
@@ -933,8 +948,8 @@ namespace Autodesk.AutoCAD.ButterflyExt
                         if (pair.Value.FullPath.ToLower() == args.OldName.ToLower())
                         {
                             pair.Value.HandleNameChanged(args.NewName);
-                            //Since Sync is supported only for dwg files we don't need to search any further
-                            return;
+                            //Since Sync is supported only for dwg files we don't need to search the other synced drawings
+                            break;
                         }
                     }
 

@@ -327,8 +327,14 @@ namespace Autodesk.AutoCAD.ButterflyExt
             needsConversion = false;
 
             FileStream filestream = File.Open(fullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            md5 = AutodeskDatabaseUtils.ComputeFileHash(filestream);
-            filestream.Close();
+            try
+            {
+                md5 = AutodeskDatabaseUtils.ComputeFileHash(filestream);
+            }
+            finally
+            {
+                filestream.Close();
+            }
             if (size > MainApp.Instance.clientData.maxFileSize)
             {
                 Logger.log("Error on " + fullPath + ": File size is too large", true);
@@ -457,8 +463,15 @@ namespace Autodesk.AutoCAD.ButterflyExt
             bool ret = false;
             FileInfo fi = new FileInfo(fullPath);
             FileStream filestream = File.Open(fullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-      
-            byte[] currMd5 = AutodeskDatabaseUtils.ComputeFileHash(filestream);
+            byte[] currMd5;
+            try
+            {
+                currMd5 = AutodeskDatabaseUtils.ComputeFileHash(filestream);
+            }
+            finally
+            {
+                filestream.Close();
+            }
 
             if (size != fi.Length || lastUpdated != fi.LastWriteTime.ToFileTime() ||
                    !AutodeskDatabaseUtils.compareHashes(md5, currMd5))
@@ -468,7 +481,6 @@ namespace Autodesk.AutoCAD.ButterflyExt
                 md5 = currMd5;
                 ret = true;
             }
-            filestream.Close();
             return ret;
         }
 

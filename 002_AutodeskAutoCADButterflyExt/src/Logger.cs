@@ -25,7 +25,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
 
                     if (fileName.EndsWith(LOG_EXTENSION))
                     {
-                        fileName = fileName.Replace(LOG_EXTENSION, "");
+                        fileName = fileName.Substring(0, fileName.Length - LOG_EXTENSION.Length);
                     }
 
                     String[] filesInDir = Directory.GetFiles(dirPath, "*.log");
@@ -78,7 +78,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
                         Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage(log + "\n");
                     }
 
-                    String dateStr = DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss") + " - ";
+                    String dateStr = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + " - ";
                     file.WriteLine(dateStr + log);
                     file.Flush();
 
@@ -102,7 +102,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
                 }
                 if (file != null)
                 {
-                    String dateStr = DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss") + " - ";
+                    String dateStr = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + " - ";
                     file.WriteLine(dateStr + e.Message + "\n Stack trace: " + e.StackTrace);
                     file.Flush();
                 }

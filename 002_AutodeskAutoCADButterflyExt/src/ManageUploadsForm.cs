@@ -270,7 +270,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
                         // while the size, type and Missing status come from the key path. The row
                         // gets no FileEntry, so it receives no progress events until addDrawing
                         // links one.
-                        if (!dictionary.ContainsKey(current4.Key) && File.Exists(current4.Value.fullPath))
+                        if (!dictionary.ContainsKey(System.IO.Path.GetFileName(current4.Value.fullPath)) && File.Exists(current4.Value.fullPath))
                         {
                             string date2 = globNever;
                             if (current4.Value.lastUpload != 0L)
@@ -464,6 +464,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
             {
                 Graphics graphics = this.button_pauseAllUploads.CreateGraphics();
                 SizeF sizeF = graphics.MeasureString(this.button_pauseAllUploads.Text, this.button_pauseAllUploads.Font);
+                graphics.Dispose();
                 return (int)sizeF.Width;
             }
             catch (Exception)

@@ -258,15 +258,17 @@ namespace Autodesk.AutoCAD.ButterflyExt
                     Assembly assembly = Assembly.GetCallingAssembly();
                     if (assembly != null)
                     {
-                        Stream on_stream = assembly.GetManifestResourceStream(RESOURCES_PREFIX + UPLOAD_ON_16);
-                        Stream off_stream = assembly.GetManifestResourceStream(RESOURCES_PREFIX + UPLOAD_OFF_16);
-                        if (on_stream != null && off_stream != null)
+                        using (Stream on_stream = assembly.GetManifestResourceStream(RESOURCES_PREFIX + UPLOAD_ON_16))
+                        using (Stream off_stream = assembly.GetManifestResourceStream(RESOURCES_PREFIX + UPLOAD_OFF_16))
                         {
-                            WriteToFile(on_stream, pathOn);
-                            WriteToFile(off_stream, pathOff);
-                            uploadOn16Path = pathOn;
-                            uploadOff16Path = pathOff;
-                            return true;
+                            if (on_stream != null && off_stream != null)
+                            {
+                                WriteToFile(on_stream, pathOn);
+                                WriteToFile(off_stream, pathOff);
+                                uploadOn16Path = pathOn;
+                                uploadOff16Path = pathOff;
+                                return true;
+                            }
                         }
                     }
                 }

@@ -36,6 +36,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
             catch (Exception ex)
             {
                 Logger.log(ex, true);
+                res = false;
             }
 
             return res;

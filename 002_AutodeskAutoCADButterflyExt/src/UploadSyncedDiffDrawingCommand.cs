@@ -57,22 +57,32 @@ namespace Autodesk.AutoCAD.ButterflyExt
                             {
                                 Logger.log("ERROR: diff length is zero", true);
                             }
-                            UnmanagedMemoryStream elements = new UnmanagedMemoryStream((byte*)diffData.ToPointer(), len);
-                            int versId = communicationSrevice.saveFile(drawing.PrimaryVersionId, drawing.VersionId, drawing.FileName, elements,
-                                true, thumbnail, folderId, drawing.Size);
+                            try
+                            {
+                                UnmanagedMemoryStream elements = new UnmanagedMemoryStream((byte*)diffData.ToPointer(), len);
+                                int versId = communicationSrevice.saveFile(drawing.PrimaryVersionId, drawing.VersionId, drawing.FileName, elements,
+                                    true, thumbnail, folderId, drawing.Size);
 
-                            if (versId > 0)
+                                if (versId > 0)
+                                {
+                                    drawing.VersionId = versId;
+                                    drawing.uploadedSuccesfully(timeStamp, size, md5);
+                                }
+                                else
+                                {
+                                    drawing.failedUpload();
+                                    return false;
+                                }
+                            }
+                            finally
                             {
-                                drawing.VersionId = versId;
-                                drawing.uploadedSuccesfully(timeStamp, size, md5);
                                 Marshal.FreeCoTaskMem(diffData);
                             }
-                            else
-                            {
-                                drawing.failedUpload();
-                                Marshal.FreeCoTaskMem(diffData);
-                                return false;
-                            }
+                        }
+                        else
+                        {
+                            drawing.failedUpload();
+                            res = false;
                         }
                     }
                 }
@@ -81,6 +91,7 @@ namespace Autodesk.AutoCAD.ButterflyExt
             catch (Exception ex)
             {
                 Logger.log(ex, true);
+                res = false;
             }
             
             return res;

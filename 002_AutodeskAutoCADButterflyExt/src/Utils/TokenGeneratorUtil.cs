@@ -73,7 +73,7 @@ namespace Autodesk.AutoCAD.ButterflyExt.Utils
         public static string GetCurrentDateTime()
         {
 
-            string dateTimeString = System.DateTime.Now.ToString("yyyy:MM:dd:hh:mm:ss:ffff");
+            string dateTimeString = System.DateTime.Now.ToString("yyyy:MM:dd:HH:mm:ss:ffff");
             dateTimeString = dateTimeString.Replace(":", "");
             return dateTimeString;
         }
