@@ -421,15 +421,18 @@ namespace Autodesk.AutoCAD.ButterflyExt
         {
             entry.FileUploadedEvent += new FileEventHandler(fileUploaded);
             entry.FileUploadFailedEvent += new FileEventHandler(fileUploadFailed);
-            newDrawingsMap[entry.FullPath.ToLower()] = entry;
-            if (pausedDrawingsMap.ContainsKey(entry.FullPath.ToLower()))
+            lock (dbLocker)
             {
-                FileEntryData data = pausedDrawingsMap[entry.FullPath.ToLower()];
-                if (data != null)
+                newDrawingsMap[entry.FullPath.ToLower()] = entry;
+                if (pausedDrawingsMap.ContainsKey(entry.FullPath.ToLower()))
                 {
-                    entry.LastUploaded = data.lastUpload;
+                    FileEntryData data = pausedDrawingsMap[entry.FullPath.ToLower()];
+                    if (data != null)
+                    {
+                        entry.LastUploaded = data.lastUpload;
+                    }
+                    pausedDrawingsMap.Remove(entry.FullPath.ToLower());
                 }
-                pausedDrawingsMap.Remove(entry.FullPath.ToLower());
             }
         }
 
